@@ -1,0 +1,8 @@
+namespace KSeF_HTTP;
+
+public class AuthenticationToken
+{
+    public string? Token { get; set; }
+
+    public DateTime ValidUntil { get; set; }
+}
