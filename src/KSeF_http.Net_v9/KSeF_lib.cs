@@ -1,20 +1,12 @@
 using KSeF.Client.Api.Builders.BatchSession;
-using KSeF.Client.Api.Options;
-using KSeF.Client.Api.Rest;
 using KSeF.Client.Api.Services;
-using KSeF.Client.Api.Services.Internal;
 using KSeF.Client.Clients;
 using KSeF.Client.Core.Exceptions;
-using KSeF.Client.Core.Interfaces;
-using KSeF.Client.Core.Interfaces.Clients;
 using KSeF.Client.Core.Models;
 using KSeF.Client.Core.Models.Authorization;
 using KSeF.Client.Core.Models.Certificates;
-using KSeF.Client.Core.Models.Certificates.Validation;
 using KSeF.Client.Core.Models.Invoices;
-using KSeF.Client.Core.Models.QueryCriteria;
 using KSeF.Client.Core.Models.Sessions;
-using KSeF.Client.Core.Models.Sessions.BatchSession;
 using KSeF.Client.Core.Models.Sessions.OnlineSession;
 using KSeF.Client.Http;
 using System;
@@ -37,7 +29,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.Xml;
 using System.Xml.Serialization;
-using KSeF.Client.Core.Models.Sessions.SessionList;
 using KSeF_Client.Core.ClassModels;
 
 namespace KSeF_HTTP
@@ -106,9 +97,9 @@ namespace KSeF_HTTP
             passw = pas_pfx;
             pkeyPath = key_pth;
 
-            urlBase = (trb == "D") ? "https://api-demo.ksef.mf.gov.pl/v2"
-                    : (trb == "P") ? "https://api.ksef.mf.gov.pl/v2"
-                                  : "https://api-test.ksef.mf.gov.pl/v2";
+            urlBase = (trb == "D") ? KsefUrl.DEMO
+                    : (trb == "P") ? KsefUrl.PROD
+                                  : KsefUrl.TEST;
         }
         /// <summary>
         /// inicjalizuje obiekt HttpClient z parametrami konfiguracji zgodnymi z KSeF 2.0
@@ -383,9 +374,9 @@ namespace KSeF_HTTP
             access_Token = result.Value.accessToken;
             // adres bazowy zależnie od trybu: T / D / P
             string baseAddress =
-                tryb == "T" ? "https://api-test.ksef.mf.gov.pl" :
-                tryb == "D" ? "https://api-demo.ksef.mf.gov.pl" :
-                tryb == "P" ? "https://api.ksef.mf.gov.pl" :
+                tryb == "T" ? KsefUrl.TEST :
+                tryb == "D" ? KsefUrl.DEMO :
+                tryb == "P" ? KsefUrl.PROD :
                 throw new InvalidOperationException("Nieznany tryb: " + tryb);
 
             httpForKsef = new HttpClient
@@ -425,9 +416,9 @@ namespace KSeF_HTTP
         {
             string baseUrl = trb switch
             {
-                "D" => "https://api-demo.ksef.mf.gov.pl/",
-                "P" => "https://api.ksef.mf.gov.pl/",
-                _ => "https://api-test.ksef.mf.gov.pl/"   // domyślnie TEST
+                "D" => KsefUrl.DEMO,
+                "P" => KsefUrl.PROD,
+                _ => KsefUrl.TEST   // domyślnie TEST
             };
             Uri uri = new Uri(new Uri(baseUrl), $"v2/auth/{referenceNumber}");
             var request = new HttpRequestMessage(HttpMethod.Get, uri);
@@ -731,9 +722,9 @@ namespace KSeF_HTTP
 
             Uri baseAddress = tryb switch
             {
-                "D" => new Uri("https://api-demo.ksef.mf.gov.pl/v2"),
-                "P" => new Uri("https://api.ksef.mf.gov.pl/v2"),
-                _ => new Uri("https://api-test.ksef.mf.gov.pl/v2")
+                "D" => new Uri(KsefUrl.DEMO),
+                "P" => new Uri(KsefUrl.PROD),
+                _ => new Uri(KsefUrl.TEST)
             };
             // Używamy osobnego HttpClient, żeby uniknąć konfliktów nagłówków
             using var httpLocal = new HttpClient
@@ -967,12 +958,12 @@ namespace KSeF_HTTP
             Console.WriteLine("invoiceKsefNumber dla UPO via HTTP: "
                  + inv_ksef);
             Uri baseAddress =
-                       new Uri("https://api-test.ksef.mf.gov.pl/v2");
+                       new Uri(KsefUrl.TEST);
 
             if (tryb == "D")
-                baseAddress = new Uri("https://api-demo.ksef.mf.gov.pl/v2");
+                baseAddress = new Uri(KsefUrl.DEMO);
             else if (tryb == "P")
-                baseAddress = new Uri("https://api.ksef.mf.gov.pl/v2");
+                baseAddress = new Uri(KsefUrl.PROD);
 
             var http = new HttpClient
             {
@@ -999,12 +990,12 @@ namespace KSeF_HTTP
             Console.WriteLine("SessionReference dla via HTTP: "
                  + ses_ref);
             Uri baseAddress =
-                       new Uri("https://api-test.ksef.mf.gov.pl");
+                       new Uri(KsefUrl.TEST);
 
             if (tryb == "D")
-                baseAddress = new Uri("https://api-demo.ksef.mf.gov.pl");
+                baseAddress = new Uri(KsefUrl.DEMO);
             else if (tryb == "P")
-                baseAddress = new Uri("https://api.ksef.mf.gov.pl");
+                baseAddress = new Uri(KsefUrl.PROD);
 
             var http = new HttpClient
             {

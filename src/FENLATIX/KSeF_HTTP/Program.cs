@@ -166,11 +166,11 @@ namespace KSeF_HTTP
             user_kod = initArgs.UserKod;
 
             // baseUrl wybierany na podstawie trybu
-            baseUrl = "https://api-test.ksef.mf.gov.pl/v2";
+            baseUrl = KsefUrl.TEST;
             if (akt_tryb == "D")
-                baseUrl = "https://api-demo.ksef.mf.gov.pl/v2";
+                baseUrl = KsefUrl.DEMO;
             else if (akt_tryb == "P")
-                baseUrl = "https://api.ksef.mf.gov.pl/v2";
+                baseUrl = KsefUrl.PROD;
             // inicjalizacja kryptografii
             CryptoConfig.AddAlgorithm(
                 typeof(EcdsaSha256SignatureDescription),
@@ -599,7 +599,7 @@ namespace KSeF_HTTP
                     break;
 
                 default:
-                    responseObj = new { status = "error", message = "Nieznana operacja" };
+                    responseObj = JsonSerializer.Serialize(new { status = "error", message = "Nieznana operacja" });
                     Log("Server: Nieznana operacja.");
                     break;
             }

@@ -18,7 +18,7 @@ public class FileMetadata
 /// </summary>
 public static class CryptoExtensions
 {
-    public static FileMetadata GetMetaDataWithSha1(byte[] file)
+    public static FileMetadata GetMetaDataWithSha1(this byte[] file)
     {
         ArgumentNullException.ThrowIfNull(file);
         

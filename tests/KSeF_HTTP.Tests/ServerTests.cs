@@ -1,0 +1,57 @@
+using System.Text.Json;
+using Xunit;
+using static KSeF_HTTP.Tests.KsefHttp;
+
+namespace KSeF_HTTP.Tests;
+
+// J1, J2, J3, J21: the HTTP server itself
+public class ServerTests
+{
+    [Fact]
+    public void J1_StartsWithStartOperationOnly()
+    {
+        using (var program = new KsefHttp(StartArgument()))
+        {
+            Assert.True(program.Port > 0, program.Output);
+            Assert.Equal("error", Text(program.Send(new { operation = "?" }), "status"));
+        }
+        using var refused = new KsefHttp(StartArgument(operation: "STOP"));
+        Assert.True(refused.WaitForExit());
+        Assert.Equal(0, refused.Port);
+        Assert.Contains("Nieobsługiwany tryb uruchomienia: STOP", refused.Output);
+    }
+
+    [Fact]
+    public void J2_ShutdownEndsTheProcess()
+    {
+        using var program = new KsefHttp(StartArgument());
+        var answer = program.Send(new { operation = "shutdown" });
+        Assert.Equal("ok", Text(answer, "status"));
+        Assert.True(program.WaitForExit());
+    }
+
+    [Fact]
+    public void J3_ChallengeIsIssuedByKsef()
+    {
+        using var program = new KsefHttp(StartArgument());
+        var answer = program.Send(new { operation = "challenge" });
+        Assert.Equal("ok", Text(answer, "status"));
+        string challenge = Text(answer, "challenge");
+        Assert.Matches(@"^\d{8}-CR-", challenge);
+        Assert.Contains("challenge " + challenge, KsefServer.Instance.Output);
+        long timestampMs = answer.GetProperty("timestampMs").GetInt64();
+        Assert.Equal(DateTimeOffset.Parse(Text(answer, "timestamp")).ToUnixTimeMilliseconds(), timestampMs);
+    }
+
+    [Fact]
+    public void J21_EmptyOrUnknownOperationIsAJsonErrorAndTheServerGoesOn()
+    {
+        using var program = new KsefHttp(StartArgument());
+        JsonElement empty = program.Send(new { operation = "" });
+        Assert.Equal("error", Text(empty, "status"));
+        JsonElement unknown = program.Send(new { operation = "no_such_operation" });
+        Assert.Equal("error", Text(unknown, "status"));
+        Assert.Equal("Nieznana operacja", Text(unknown, "message"));
+        Assert.Equal("ok", Text(program.Send(new { operation = "challenge" }), "status"));
+    }
+}
