@@ -372,6 +372,7 @@ namespace KSeF_HTTP
             Console.WriteLine("na razie tyle - enter");
             
             access_Token = result.Value.accessToken;
+            refresh_Token = result.Value.refreshToken;
             // adres bazowy zależnie od trybu: T / D / P
             string baseAddress =
                 tryb == "T" ? KsefUrl.TEST :

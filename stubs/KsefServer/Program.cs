@@ -5,12 +5,17 @@
 // Start: dotnet run --project stubs/KsefServer -- 5080   (API root: http://127.0.0.1:5080/v2)
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
+using System.Security.Cryptography.Xml;
+using System.Text;
+using System.Text.Json;
+using System.Xml;
 
 int port = args.Length > 0 ? int.Parse(args[0]) : 5080;
 var builder = WebApplication.CreateSlimBuilder(args);
 builder.WebHost.UseUrls($"http://127.0.0.1:{port}");
 builder.Logging.SetMinimumLevel(LogLevel.Warning);
 var app = builder.Build();
+CryptoConfig.AddAlgorithm(typeof(EcdsaSha256Description), "http://www.w3.org/2001/04/xmldsig-more#ecdsa-sha256");
 var ksef = new KsefState(Environment.GetEnvironmentVariable("KSEF_TOKENS") ?? "");
 
 app.MapGet("/v2/security/public-key-certificates", () => Results.Json(new[]
@@ -26,8 +31,126 @@ app.MapPost("/v2/auth/challenge", () =>
     return Results.Json(new { challenge, timestamp = timestamp.ToString("o"), timestampMs = timestamp.ToUnixTimeMilliseconds() });
 });
 
+// KSeF token: "<token>|<timestampMs of the challenge>" encrypted with the KsefTokenEncryption key
+app.MapPost("/v2/auth/ksef-token", async (HttpRequest request) =>
+{
+    string challenge, nip, encryptedToken;
+    try
+    {
+        var body = (await JsonDocument.ParseAsync(request.Body)).RootElement;
+        (challenge, nip, encryptedToken) = (body.GetProperty("challenge").GetString()!,
+            body.GetProperty("contextIdentifier").GetProperty("value").GetString()!, body.GetProperty("encryptedToken").GetString()!);
+    }
+    catch (Exception e) when (e is JsonException or KeyNotFoundException or InvalidOperationException)
+    {
+        return Error(400, 21405, "Błąd walidacji danych wejściowych", e.Message);
+    }
+    var timestamp = ksef.UseChallenge(challenge);
+    string? failure = timestamp == null ? "Nieznany lub wykorzystany challenge" : null;
+    if (failure == null)
+    {
+        try
+        {
+            string plain = Encoding.UTF8.GetString(ksef.TokenKey.Decrypt(Convert.FromBase64String(encryptedToken), RSAEncryptionPadding.OaepSHA256));
+            int bar = plain.LastIndexOf('|');
+            if (bar < 0 || plain[(bar + 1)..] != timestamp!.Value.ToUnixTimeMilliseconds().ToString())
+                failure = "Nieprawidłowy znacznik czasu tokenu";
+            else if (!ksef.NipByToken.TryGetValue(plain[..bar], out var tokenNip) || tokenNip != nip)
+                failure = "Nieprawidłowy token KSeF dla kontekstu " + nip;
+        }
+        catch (FormatException) { failure = "Nie można odszyfrować tokenu"; }
+        catch (CryptographicException) { failure = "Nie można odszyfrować tokenu"; }
+    }
+    return Results.Json(ksef.StartAuthentication(nip, "Token", failure), statusCode: 202);
+});
+
+// Signed AuthTokenRequest: an enveloped XML signature carrying the certificate, whose subject names the NIP
+app.MapPost("/v2/auth/xades-signature", async (HttpRequest request) =>
+{
+    var doc = new XmlDocument { PreserveWhitespace = true };
+    var names = new XmlNamespaceManager(doc.NameTable);
+    names.AddNamespace("a", "http://ksef.mf.gov.pl/auth/token/2.0");
+    string? challenge = null, nip = null;
+    try
+    {
+        doc.LoadXml(await new StreamReader(request.Body).ReadToEndAsync());
+        challenge = doc.SelectSingleNode("/a:AuthTokenRequest/a:Challenge", names)?.InnerText;
+        nip = doc.SelectSingleNode("/a:AuthTokenRequest/a:ContextIdentifier/a:Nip", names)?.InnerText;
+    }
+    catch (XmlException) { }
+    if (challenge == null || nip == null)
+        return Error(400, 21405, "Błąd walidacji danych wejściowych", "Oczekiwano AuthTokenRequest z Challenge i ContextIdentifier/Nip");
+    string? failure = ksef.UseChallenge(challenge) == null ? "Nieznany lub wykorzystany challenge" : SignatureFailure(doc, nip);
+    return Results.Json(ksef.StartAuthentication(nip, "QualifiedSignature", failure), statusCode: 202);
+});
+
+app.MapGet("/v2/auth/{referenceNumber}", (string referenceNumber, HttpRequest request) =>
+{
+    var grant = ksef.Bearer(request, "auth");
+    if (grant?.Authentication.Reference != referenceNumber) return Unauthorized();
+    var op = grant.Authentication;
+    return Results.Json(new
+    {
+        startDate = op.StartDate.ToString("o"),
+        authenticationMethod = op.Method,
+        status = new { code = op.Code, description = op.Description, details = op.Details },
+        isTokenRedeemed = op.Redeemed,
+    });
+});
+
+app.MapPost("/v2/auth/token/redeem", (HttpRequest request) =>
+{
+    var grant = ksef.Bearer(request, "auth");
+    if (grant == null) return Unauthorized();
+    if (grant.Authentication.Code != 200)
+        return Error(400, 21301, "Uwierzytelnianie nie zakończyło się sukcesem", grant.Authentication.Details);
+    grant.Authentication.Redeemed = true;
+    return Results.Json(new
+    {
+        accessToken = ksef.Grant("access", grant.Authentication, TimeSpan.FromMinutes(15)),
+        refreshToken = ksef.Grant("refresh", grant.Authentication, TimeSpan.FromDays(7)),
+    });
+});
+
+app.MapPost("/v2/auth/token/refresh", (HttpRequest request) =>
+{
+    var grant = ksef.Bearer(request, "refresh");
+    return grant == null ? Unauthorized() : Results.Json(new { accessToken = ksef.Grant("access", grant.Authentication, TimeSpan.FromMinutes(15)) });
+});
+
 app.Lifetime.ApplicationStarted.Register(() => Console.WriteLine($"KsefServer: http://127.0.0.1:{port}/v2"));
 app.Run();
+
+// KSeF's error answer
+static IResult Error(int httpStatus, int code, string description, params string[] details) =>
+    Results.Json(new { exception = new { exceptionDetailList = new[] { new { exceptionCode = code, exceptionDescription = description, details } } } },
+        statusCode: httpStatus);
+
+static IResult Unauthorized() => Error(401, 21001, "Brak lub nieważny token uwierzytelniający");
+
+// The reason a signed AuthTokenRequest is refused, or null when its signature holds for the NIP.
+static string? SignatureFailure(XmlDocument doc, string nip)
+{
+    if (doc.GetElementsByTagName("Signature", SignedXml.XmlDsigNamespaceUrl).Item(0) is not XmlElement element)
+        return "Brak podpisu";
+    var signedXml = new SignedXml(doc);
+    try
+    {
+        signedXml.LoadXml(element);
+        var certificate = signedXml.KeyInfo.OfType<KeyInfoX509Data>().SelectMany(d => d.Certificates!.OfType<X509Certificate2>()).FirstOrDefault();
+        if (certificate == null)
+            return "Brak certyfikatu w podpisie";
+        if (signedXml.SignedInfo!.References.Count != 1 || ((Reference)signedXml.SignedInfo.References[0]!).Uri != "")
+            return "Podpis nie obejmuje całego dokumentu";
+        if (!signedXml.CheckSignature(certificate, true))
+            return "Nieprawidłowy podpis";
+        return certificate.Subject.Contains(nip) ? null : "Podmiot certyfikatu nie wskazuje NIP " + nip;
+    }
+    catch (CryptographicException e)
+    {
+        return "Nieprawidłowy podpis: " + e.Message;
+    }
+}
 
 static object PublicKey(X509Certificate2 certificate, string usage) => new
 {
@@ -44,6 +167,7 @@ class KsefState
     public readonly X509Certificate2 TokenCertificate, SymmetricKeyCertificate;
     public readonly Dictionary<string, string> NipByToken = new();    // accepted KSeF tokens
     readonly Dictionary<string, DateTimeOffset> challenges = new();   // issued, not yet used
+    readonly Dictionary<string, Grant> grants = new();                // tokens: authentication, access, refresh
     readonly object gate = new();
 
     public KsefState(string tokens)
@@ -79,5 +203,62 @@ class KsefState
     {
         lock (gate)
             return challenges.Remove(challenge, out var timestamp) ? timestamp : null;
+    }
+
+    // An authentication checked at once: 200, or 450 with the reason of the failure.
+    public object StartAuthentication(string nip, string method, string? failure)
+    {
+        var op = new Authentication(Reference("AU"), nip, method)
+        {
+            Code = failure == null ? 200 : 450,
+            Description = failure == null ? "Uwierzytelnianie zakończone sukcesem" : "Uwierzytelnianie zakończone niepowodzeniem",
+            Details = failure == null ? [] : [failure],
+        };
+        Console.WriteLine($"auth {op.Reference} {nip} {op.Code} {failure}");
+        return new { referenceNumber = op.Reference, authenticationToken = Grant("auth", op, TimeSpan.FromMinutes(15)) };
+    }
+
+    // A new token of the kind, bound to the authentication (and its NIP), as {token, validUntil}.
+    public object Grant(string kind, Authentication authentication, TimeSpan lifetime)
+    {
+        var grant = new Grant(kind, authentication, DateTimeOffset.UtcNow + lifetime);
+        string token = Hex(32);
+        lock (gate) grants[token] = grant;
+        return new { token, validUntil = grant.ValidUntil.ToString("o") };
+    }
+
+    // The valid token of the kind that the request carries as Bearer, or null.
+    public Grant? Bearer(HttpRequest request, string kind)
+    {
+        string header = request.Headers.Authorization.ToString();
+        lock (gate)
+            return header.StartsWith("Bearer ") && grants.TryGetValue(header[7..], out var grant)
+                && grant.Kind == kind && grant.ValidUntil > DateTimeOffset.UtcNow ? grant : null;
+    }
+}
+
+record Authentication(string Reference, string Nip, string Method)
+{
+    public DateTimeOffset StartDate { get; } = DateTimeOffset.UtcNow;
+    public int Code { get; init; }
+    public string Description { get; init; } = "";
+    public string[] Details { get; init; } = [];
+    public bool Redeemed { get; set; }
+}
+
+record Grant(string Kind, Authentication Authentication, DateTimeOffset ValidUntil);
+
+// Lets SignedXml check ECDSA-SHA256 signatures (certificates with EC keys).
+public class EcdsaSha256Description : SignatureDescription
+{
+    public EcdsaSha256Description() => (KeyAlgorithm, DigestAlgorithm) = (typeof(ECDsa).AssemblyQualifiedName, "SHA256");
+
+    public override AsymmetricSignatureDeformatter CreateDeformatter(AsymmetricAlgorithm key) => new Deformatter((ECDsa)key);
+
+    class Deformatter(ECDsa key) : AsymmetricSignatureDeformatter
+    {
+        public override void SetKey(AsymmetricAlgorithm newKey) => key = (ECDsa)newKey;
+        public override void SetHashAlgorithm(string name) { }
+        public override bool VerifySignature(byte[] hash, byte[] signature) => key.VerifyHash(hash, signature);
     }
 }

@@ -127,6 +127,13 @@ public sealed class KsefHttp : RunningProcess
         return JsonDocument.Parse(answer.Content.ReadAsStringAsync().Result).RootElement;
     }
 
+    // challenge, then init_session: the answer of init_session
+    public JsonElement InitSession()
+    {
+        Assert.Equal("ok", Text(Send(new { operation = "challenge" }), "status"));
+        return Send(new { operation = "init_session" });
+    }
+
     public static string Text(JsonElement answer, string name) => answer.GetProperty(name).ToString();
 
     public override void Dispose()

@@ -505,7 +505,7 @@ namespace KSeF_HTTP
                     break;
 
                 case "init_session":
-                    responseObj = await get_ses_RefTokAsync();
+                    responseObj = await get_ses_RefTokAsync() ?? JsonSerializer.Serialize(new { operation = "init_session", status = "error", message = "Uwierzytelnianie w KSeF nie powiodło się" });
                     Log("2-init_session jako odpowiedź z biblioteki: " + responseObj.ToString());
                     break;
 
@@ -617,7 +617,7 @@ namespace KSeF_HTTP
         public static async Task<string> get_challengeAsync()
         {
             ksef_challenge = string.Empty;
-            ksef_Lib = new KSeF_lib(akt_tryb, akt_nip, token_MF, certificatePath, "test123", pkeyPath);
+            ksef_Lib = new KSeF_lib(akt_tryb, akt_nip, token_MF, certificatePath, certificatePassword, pkeyPath);
 
             if (!ksef_Lib.init())
             {
@@ -676,8 +676,8 @@ namespace KSeF_HTTP
             Log("LOG: token sesji otrzymany z biblioteki, która pobrała go z KSeF: "+txt);
 
             var challengeDoc = JsonDocument.Parse(txt);
-            ksef_token = challengeDoc.RootElement.GetProperty("accessToken").GetString();
-            ksef_ref_token = challengeDoc.RootElement.GetProperty("refreshToken").GetString();
+            ksef_token = challengeDoc.RootElement.GetProperty("access").GetString();
+            ksef_ref_token = challengeDoc.RootElement.GetProperty("refresh").GetString();
 
             return JsonSerializer.Serialize(new { operation="session_token",status = "ok", accessToken = ksef_token,refreshToken=ksef_ref_token });
         }
@@ -691,7 +691,7 @@ namespace KSeF_HTTP
 
             var tokenDoc = JsonDocument.Parse(txt);
 
-            ksef_token = tokenDoc.RootElement.GetProperty("accessToken").GetString();
+            ksef_token = tokenDoc.RootElement.GetProperty("access").GetString();
 
             return JsonSerializer.Serialize(new { operation="refresh_token", status = "ok", accessToken = ksef_token, refreshToken=ksef_ref_token });
         }
