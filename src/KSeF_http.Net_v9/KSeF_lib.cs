@@ -735,7 +735,7 @@ namespace KSeF_HTTP
             httpLocal.DefaultRequestHeaders.Authorization =
                 new AuthenticationHeaderValue("Bearer", access_Token);
             string url =
-                $"/sessions/{sessionReferenceNumber}/invoices/{invoiceReferenceNumber}";
+                $"/v2/sessions/{sessionReferenceNumber}/invoices/{invoiceReferenceNumber}";
 
             // ======================================================
             // Anulowanie po maksymalnej liczbie prób
@@ -792,7 +792,7 @@ namespace KSeF_HTTP
                     });
                 }
 
-                var statObj = JsonSerializer.Deserialize<InvoiceStatusResponseDto>(json);
+                var statObj = JsonSerializer.Deserialize<InvoiceStatusResponseDto>(json, new JsonSerializerOptions { PropertyNameCaseInsensitive = true });
 
                 int code = statObj?.Status?.Code ?? -1;
 
@@ -821,7 +821,8 @@ namespace KSeF_HTTP
                         status = "error",
                         status_code = code,
                         description = statObj.Status?.Description,
-                        ksef_number = statObj.KsefNumber
+                        ksef_number = statObj.KsefNumber,
+                        raw = json
                     });
                 }
                 else if (code >= 500)
@@ -1699,7 +1700,7 @@ namespace KSeF_HTTP
 
             // Zadanie GET
             string url =
-                $"{baseUrl}/api/v2/sessions/{sessionReferenceNumber}/invoices/ksef/{ksefNumber}/upo";
+                $"{new Uri(baseUrl).GetLeftPart(UriPartial.Authority)}/v2/sessions/{sessionReferenceNumber}/invoices/ksef/{ksefNumber}/upo";
 
             var resp = await http.GetAsync(url);
             resp.EnsureSuccessStatusCode();
@@ -1721,7 +1722,7 @@ namespace KSeF_HTTP
                 new AuthenticationHeaderValue("Bearer", accessToken);
 
             string url =
-                $"{baseUrl}/api/v2/sessions/{sessionReferenceNumber}/invoices";
+                $"{new Uri(baseUrl).GetLeftPart(UriPartial.Authority)}/v2/sessions/{sessionReferenceNumber}/invoices";
 
             var resp = await http.GetAsync(url);
             resp.EnsureSuccessStatusCode();
@@ -1746,7 +1747,7 @@ namespace KSeF_HTTP
                 new AuthenticationHeaderValue("Bearer", accessToken);
 
             string url =
-                $"{baseUrl}/api/v2/sessions/{sessionReferenceNumber}";
+                $"{new Uri(baseUrl).GetLeftPart(UriPartial.Authority)}/v2/sessions/{sessionReferenceNumber}";
 
             var resp = await http.GetAsync(url);
             resp.EnsureSuccessStatusCode();

@@ -59,6 +59,11 @@ public class AuthTests
         Assert.Equal("ok", Text(answer, "status"));
         Assert.NotEmpty(Text(answer, "accessToken"));
         Assert.NotEqual(Text(init, "accessToken"), Text(answer, "accessToken"));
+        var open = program.Send(new { operation = "session_open", accessToken = Text(answer, "accessToken"), systemCode = "FA (3)", schemaVersion = "1-0E", formCode = "FA" });
+        Assert.Equal("ok", Text(open, "status"));
+        using var ksef = new HttpClient();
+        ksef.DefaultRequestHeaders.Authorization = new("Bearer", Text(answer, "accessToken"));
+        Assert.True(ksef.GetAsync($"{KsefServer.Instance.Url}/sessions/{Text(open, "sessionReference")}").Result.IsSuccessStatusCode);
     }
 
     [Fact]

@@ -142,3 +142,37 @@ public sealed class KsefHttp : RunningProcess
         try { Directory.Delete(WorkDir, true); } catch (IOException) { }
     }
 }
+
+// The program, authenticated with the KSeF token of a NIP, with an online session open.
+public sealed class OnlineSession : IDisposable
+{
+    public readonly KsefHttp Program;
+    public readonly JsonElement Init, Open;
+
+    public OnlineSession(string nip = KsefServer.Nip, string token = KsefServer.Token)
+    {
+        Program = new KsefHttp(KsefHttp.StartArgument(nip, token));
+        Init = Program.InitSession();
+        Open = Program.Send(new { operation = "session_open", accessToken = AccessToken, systemCode = "FA (3)", schemaVersion = "1-0E", formCode = "FA" });
+    }
+
+    public string AccessToken => KsefHttp.Text(Init, "accessToken");
+    public string Reference => KsefHttp.Text(Open, "sessionReference");
+
+    public JsonElement Send(object request) => Program.Send(request);
+
+    public JsonElement SendInvoice(string xml) => Send(new { operation = "send_invoice", invoice_XML = xml });
+
+    public JsonElement CheckStatus() => Send(new { operation = "check_status", sessionReferenceNumber = Reference, accessToken = AccessToken });
+
+    // The test FA (3) invoice under a new number, from the seller to the buyer.
+    public static string Invoice(out string number, string seller = KsefServer.Nip, string buyer = KsefServer.OtherNip)
+    {
+        number = $"FV/{Guid.NewGuid():N}"[..20];
+        string xml = File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "faktura_fa3.xml")).Replace("FV/1/12/2026", number);
+        int buyerPart = xml.IndexOf("<Podmiot2>");
+        return xml[..buyerPart].Replace(KsefServer.Nip, seller) + xml[buyerPart..].Replace(KsefServer.OtherNip, buyer);
+    }
+
+    public void Dispose() => Program.Dispose();
+}

@@ -708,8 +708,8 @@ namespace KSeF_HTTP
             Console.WriteLine("RAW ses_openAsync response: " + txt);
 
             var sesDoc = JsonDocument.Parse(txt);
-            ksef_session_reference = sesDoc.RootElement.GetProperty("sessionReferenceNumber").GetString();
-            ksef_session_valid = sesDoc.RootElement.GetProperty("sessionValidUntil").GetString();
+            ksef_session_reference = sesDoc.RootElement.GetProperty("sessionref").GetString();
+            ksef_session_valid = sesDoc.RootElement.GetProperty("sessionvalid").GetString();
 
             string json = JsonSerializer.Serialize(new{ operation="session_open", status = "ok", sessionReference = ksef_session_reference, sessionValid = ksef_session_valid});
 
@@ -728,7 +728,7 @@ namespace KSeF_HTTP
             Log("LOG: numer referencyjny faktury po jej otwarciu otrzymany z biblioteki, która pobrała go z KSeF: "+txt);
 
             var invDoc = JsonDocument.Parse(txt);
-            ksef_invoice_reference = invDoc.RootElement.GetProperty("invoiceReferenceNumber").GetString();
+            ksef_invoice_reference = invDoc.RootElement.GetProperty("invoice_ref").GetString();
 
             return JsonSerializer.Serialize(new { operation="send_invoice", status = "ok", invoiceReference = ksef_invoice_reference});
         }
@@ -740,7 +740,8 @@ namespace KSeF_HTTP
             Log("LOG: status sesji otrzymany z biblioteki: " + result);
 
             // Deserializacja pełnego DTO, żeby zwrócić dodatkowe pola
-            var statusDto = System.Text.Json.JsonSerializer.Deserialize<KSeF_lib.InvoiceStatusResponseDto>(result);
+            var raw = JsonDocument.Parse(result).RootElement.TryGetProperty("raw", out var rawEl) ? rawEl.GetString() : "{}"; // odpowiedź KSeF
+            var statusDto = System.Text.Json.JsonSerializer.Deserialize<KSeF_lib.InvoiceStatusResponseDto>(raw, new JsonSerializerOptions { PropertyNameCaseInsensitive = true });
 
             string json = System.Text.Json.JsonSerializer.Serialize(new
             {operation = "check_status",status = "ok",statusCode = statusDto?.Status?.Code,statusDescription = statusDto?.Status?.Description,ksefNumber = statusDto?.KsefNumber,invoiceNumber=statusDto?.InvoiceNumber,invoicingDate=statusDto?.InvoicingDate,acquisitionDate=statusDto?.AcquisitionDate,permanentStorageDate=statusDto?.PermanentStorageDate,upoDownloadUrl=statusDto?.UpoDownloadUrl,upoDownloadUrlExpirationDate=statusDto?.UpoDownloadUrlExpirationDate});
@@ -759,7 +760,7 @@ namespace KSeF_HTTP
             Log("LOG: status sesji otrzymany z biblioteki, która pobrała go z KSeF: "+txt);
 
             var statusDoc = JsonDocument.Parse(txt);
-            stat_code = statusDoc.RootElement.GetProperty("status_code").GetString();
+            stat_code = statusDoc.RootElement.GetProperty("invoicestatus").GetString();
             
             return JsonSerializer.Serialize(new { operation="session_status",status = "ok", txt = stat_code});
         }
@@ -776,8 +777,8 @@ namespace KSeF_HTTP
             var statusDoc = JsonDocument.Parse(txt);
 
             // Odczyt wszystkich pól
-            ksef_invoice_number = statusDoc.RootElement.GetProperty("invoiceKsefNumber").GetString();
-            stat_code = statusDoc.RootElement.GetProperty("status_code").GetString();
+            ksef_invoice_number = statusDoc.RootElement.GetProperty("invoicenumber").GetString();
+            stat_code = statusDoc.RootElement.GetProperty("invoicestatus").GetString();
 
             return JsonSerializer.Serialize(new {operation = "invoice_status",status = "ok",statusCode = stat_code.ToString(),invoiceNumber = ksef_invoice_number});
         }
@@ -792,7 +793,7 @@ namespace KSeF_HTTP
 
             Log("LOG: invoice UPO faktury otrzymany z biblioteki, która pobrała go z KSeF: "+txt);
             var invoiceUpoDoc = JsonDocument.Parse(txt);
-            ksef_invoice_UPO = invoiceUpoDoc.RootElement.GetProperty("invoiceUPO").GetString();
+            ksef_invoice_UPO = invoiceUpoDoc.RootElement.GetProperty("upodata").GetString();
 
             // BLOK bezpieczeństwa JSON — zapobiega problemom przy ścieżkach temp
             var options = new JsonSerializerOptions
