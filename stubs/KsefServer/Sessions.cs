@@ -33,7 +33,7 @@ class Invoice(Session session, int ordinalNumber)
         path.Split('/').Aggregate(Document, (element, name) => element?.Elements().FirstOrDefault(e => e.Name.LocalName == name))?.Value;
 }
 
-class OnlineSessions(KsefState ksef, string root)
+partial class OnlineSessions(KsefState ksef, string root)
 {
     const string FileError = "Błąd weryfikacji pliku faktury", SemanticError = "Błąd weryfikacji semantyki dokumentu faktury";
     readonly Dictionary<string, Session> sessions = new();
@@ -41,6 +41,8 @@ class OnlineSessions(KsefState ksef, string root)
 
     public void Map(WebApplication app)
     {
+        MapQueries(app);
+
         app.MapPost("/v2/sessions/online", async (HttpRequest request) =>
         {
             var grant = ksef.Bearer(request, "access");
