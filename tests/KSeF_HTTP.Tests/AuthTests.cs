@@ -51,7 +51,7 @@ public class AuthTests
     }
 
     [Fact]
-    public void J7_RefreshTokenGivesANewAccessToken()
+    public async Task J7_RefreshTokenGivesANewAccessToken()
     {
         using var program = new KsefHttp(StartArgument());
         var init = program.InitSession();
@@ -63,7 +63,7 @@ public class AuthTests
         Assert.Equal("ok", Text(open, "status"));
         using var ksef = new HttpClient();
         ksef.DefaultRequestHeaders.Authorization = new("Bearer", Text(answer, "accessToken"));
-        Assert.True(ksef.GetAsync($"{KsefServer.Instance.Url}/sessions/{Text(open, "sessionReference")}").Result.IsSuccessStatusCode);
+        Assert.True((await ksef.GetAsync($"{KsefServer.Instance.Url}/sessions/{Text(open, "sessionReference")}")).IsSuccessStatusCode);
     }
 
     [Fact]

@@ -2,11 +2,7 @@
 namespace KSeF.Client.Core.Exceptions;
 
 public class KsefApiException(int statusCode, string responseBody)
-    : Exception($"KSeF HTTP {statusCode}: {responseBody}")
-{
-    public int StatusCode { get; } = statusCode;
-    public string ResponseBody { get; } = responseBody;
-}
+    : Exception($"KSeF HTTP {statusCode}: {responseBody}");
 
 // HTTP 429: too many requests
 public class KsefRateLimitException(string responseBody) : KsefApiException(429, responseBody);

@@ -1,5 +1,5 @@
 // Stand-in for the MF's KSeF.Client SDK: the models of the KSeF API 2.0 answers and requests that
-// KSeF_HTTP reads or sets, with only those members (JSON: camelCase, see RestClient.Json).
+// KSeF_HTTP reads or sets, with only those members (JSON: camelCase).
 using System.Text.Json;
 
 namespace KSeF.Client.Core.Models
@@ -22,7 +22,6 @@ namespace KSeF.Client.Core.Models.Authorization
     public class TokenInfo
     {
         public string Token { get; set; } = "";
-        public DateTimeOffset ValidUntil { get; set; }
     }
 
     // redeem answers both tokens, refresh the access token only
@@ -126,7 +125,6 @@ namespace KSeF.Client.Core.Models.Invoices
 
     public class PagedInvoiceResponse
     {
-        public bool HasMore { get; set; }
         public List<InvoiceMetadata> Invoices { get; set; } = [];
     }
 
