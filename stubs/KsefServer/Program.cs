@@ -119,8 +119,7 @@ app.MapPost("/v2/auth/token/refresh", (HttpRequest request) =>
     return grant == null ? Unauthorized() : Results.Json(new { accessToken = ksef.Grant("access", grant.Authentication, TimeSpan.FromMinutes(15)) });
 });
 
-var online = new OnlineSessions(ksef, $"http://127.0.0.1:{port}");
-online.Map(app);
+new OnlineSessions(ksef, $"http://127.0.0.1:{port}").Map(app);
 
 app.Lifetime.ApplicationStarted.Register(() => Console.WriteLine($"KsefServer: http://127.0.0.1:{port}/v2"));
 app.Run();

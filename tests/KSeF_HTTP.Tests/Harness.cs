@@ -12,7 +12,7 @@ namespace KSeF_HTTP.Tests;
 // A process of this repository (the program or the KSeF stand-in) with its console output kept.
 public class RunningProcess : IDisposable
 {
-    public static readonly string Root = FindRoot();
+    static readonly string Root = FindRoot();
     static readonly string Configuration = Path.GetFileName(Path.GetDirectoryName(AppContext.BaseDirectory.TrimEnd('/'))!);
 
     readonly Process process;
@@ -41,8 +41,6 @@ public class RunningProcess : IDisposable
     }
 
     public string Output { get { lock (output) return output.ToString(); } }
-
-    public bool HasExited => process.HasExited;
 
     public bool WaitForExit(int seconds = 30) => process.WaitForExit(seconds * 1000);
 
