@@ -114,7 +114,6 @@ public static class KsefAuthService
         var url = $"{baseUrl}/auth/ksef-token";  // ← poprawny endpoint
         Log2("GET AUTORYZACJA URL: " + url);
         
-        http.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", jwtToken);
         var response = await http.PostAsJsonAsync($"{baseUrl}/auth/ksef-token", jsonNamingPolicy);
         
         if (!response.IsSuccessStatusCode)

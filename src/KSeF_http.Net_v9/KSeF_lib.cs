@@ -378,7 +378,7 @@ namespace KSeF_HTTP
                 tryb == "T" ? KsefUrl.TEST :
                 tryb == "D" ? KsefUrl.DEMO :
                 tryb == "P" ? KsefUrl.PROD :
-                throw new InvalidOperationException("Nieznany tryb: " + tryb);
+                KsefUrl.TEST;
 
             httpForKsef = new HttpClient
             {
@@ -967,7 +967,7 @@ namespace KSeF_HTTP
             else if (tryb == "P")
                 baseAddress = new Uri(KsefUrl.PROD);
 
-            var http = new HttpClient
+            using var http = new HttpClient
             {
                 BaseAddress = baseAddress
             };
@@ -999,7 +999,7 @@ namespace KSeF_HTTP
             else if (tryb == "P")
                 baseAddress = new Uri(KsefUrl.PROD);
 
-            var http = new HttpClient
+            using var http = new HttpClient
             {
                 BaseAddress = baseAddress
             };
@@ -1142,7 +1142,7 @@ namespace KSeF_HTTP
             catch (Exception ex)
             {
                 Log("[GET_INVOICES] ERROR: " + ex?.ToString());
-                return new InvoiceResult { RetryLater = true };
+                throw;
             }
 
 
@@ -1178,7 +1178,7 @@ namespace KSeF_HTTP
                 catch (Exception ex)
                 {
                     Log("[GET_INVOICES] Confirm ERROR: " + ex?.ToString());
-                    return new InvoiceResult { RetryLater = true };
+                    throw;
                 }
             }
 
@@ -1222,7 +1222,7 @@ namespace KSeF_HTTP
                         catch (Exception ex)
                         {
                             Log($"[GET_INVOICES] ERROR XML {inv.KsefNumber}: {ex}");
-                            break;
+                            throw;
                         }
                     }
 
@@ -1351,7 +1351,7 @@ namespace KSeF_HTTP
             catch (Exception ex)
             {
                 Log("[GET_HEADERS] ERROR: " + ex?.ToString());
-                return new InvoiceResult { RetryLater = true };
+                throw;
             }
 
 
@@ -1387,7 +1387,7 @@ namespace KSeF_HTTP
                 catch (Exception ex)
                 {
                     Log("[GET_HEADERS] Confirm ERROR: " + ex?.ToString());
-                    return new InvoiceResult { RetryLater = true };
+                    throw;
                 }
             }
 
@@ -1518,7 +1518,7 @@ namespace KSeF_HTTP
             catch (Exception ex)
             {
                 Log("[GET_INVOICE_XML] ERROR: " + ex?.ToString());
-                return new InvoiceResult { RetryLater = true };
+                throw;
             }
 
 
@@ -1554,7 +1554,7 @@ namespace KSeF_HTTP
                 catch (Exception ex)
                 {
                     Log("[GET_INVOICE_XML] Confirm ERROR: " + ex?.ToString());
-                    return new InvoiceResult { RetryLater = true };
+                    throw;
                 }
             }
 
@@ -1603,7 +1603,7 @@ namespace KSeF_HTTP
                             catch (Exception ex)
                             {
                                 Log($"[GET_INVOICE_XML] ERROR XML {inv.KsefNumber}: {ex}");
-                                break;
+                                throw;
                             }
                         }
 

@@ -59,6 +59,8 @@ public class AuthTests
         Assert.Equal("ok", Text(answer, "status"));
         Assert.NotEmpty(Text(answer, "accessToken"));
         Assert.NotEqual(Text(init, "accessToken"), Text(answer, "accessToken"));
+        Assert.DoesNotContain(Text(init, "refreshToken"), program.LogFiles);
+        Assert.DoesNotContain(Text(answer, "accessToken"), program.LogFiles);
         var open = program.Send(new { operation = "session_open", accessToken = Text(answer, "accessToken"), systemCode = "FA (3)", schemaVersion = "1-0E", formCode = "FA" });
         Assert.Equal("ok", Text(open, "status"));
         using var ksef = new HttpClient();

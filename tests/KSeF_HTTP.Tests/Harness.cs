@@ -42,6 +42,9 @@ public class RunningProcess : IDisposable
 
     public string Output { get { lock (output) return output.ToString(); } }
 
+    // what the program wrote to its log files (c:\obvavan\...\Logs\*.txt, relative names here)
+    public string LogFiles => string.Concat(Directory.GetFiles(WorkDir, "*.txt", SearchOption.AllDirectories).Select(File.ReadAllText));
+
     public bool WaitForExit(int seconds = 30) => process.WaitForExit(seconds * 1000);
 
     // The first match of the pattern in the output, waiting for it; null when the process ends first.
@@ -115,8 +118,8 @@ public sealed class KsefHttp : RunningProcess
         Port = match == null ? 0 : int.Parse(match.Groups[1].Value);
     }
 
-    public static object StartArgument(string nip = KsefServer.Nip, string token = KsefServer.Token, string certPfx = "", string certPfxPass = "", string operation = "START") =>
-        new { Operation = operation, Tryb = "T", Port = 8080, NIP = nip, TokenMF = token, CertPFX = certPfx, CertPFXPass = certPfxPass };
+    public static object StartArgument(string nip = KsefServer.Nip, string token = KsefServer.Token, string certPfx = "", string certPfxPass = "", string operation = "START", int port = 8080) =>
+        new { Operation = operation, Tryb = "T", Port = port, NIP = nip, TokenMF = token, CertPFX = certPfx, CertPFXPass = certPfxPass };
 
     public JsonElement Send(object request)
     {

@@ -88,7 +88,7 @@ public class QueryTests
     public void J20_SszCheckWithInputArgsFile()
     {
         string workDir = Directory.CreateTempSubdirectory("ksef_http_").FullName;
-        File.WriteAllText(Path.Combine(workDir, @"c:\obvavan\input_args.json"), JsonSerializer.Serialize(StartArgument()));
+        File.WriteAllText(Path.Combine(workDir, @"c:\obvavan\input_args.json"), JsonSerializer.Serialize(StartArgument(certPfxPass: "Haslo-SSZ")));
         // no argument: the SSZ check; its last step waits for a key, which needs a console (here it ends there)
         using var program = new RunningProcess("src", "KSeF_HTTP.dll", [], new() { ["KSEF_TEST_URL"] = KsefServer.Instance.Url }, workDir);
         Assert.NotNull(program.WaitFor("SSZ MODE: Testy zakończone"));
@@ -99,5 +99,8 @@ public class QueryTests
         Assert.Matches("\"sessionref\":\"\\d{8}-SO-", output);
         Assert.Contains("\"result\":\"session_close\",\"status\":\"ok\"", output);
         Assert.DoesNotContain("PORT:", output);
+        Assert.Contains("\"TokenMF\": \"***\"", program.LogFiles);
+        Assert.DoesNotContain(KsefServer.Token, program.LogFiles);
+        Assert.DoesNotContain("Haslo-SSZ", program.LogFiles);
     }
 }

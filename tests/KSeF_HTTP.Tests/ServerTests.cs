@@ -15,6 +15,10 @@ public class ServerTests
             Assert.True(program.Port > 0, program.Output);
             Assert.Equal("error", Text(program.Send(new { operation = "?" }), "status"));
         }
+        int portAbove9000 = RunningProcess.FreePort();
+        Assert.True(portAbove9000 >= 9000);
+        using (var program = new KsefHttp(StartArgument(port: portAbove9000)))
+            Assert.Equal(portAbove9000, program.Port);
         using var refused = new KsefHttp(StartArgument(operation: "STOP"));
         Assert.True(refused.WaitForExit());
         Assert.Equal(0, refused.Port);
@@ -52,6 +56,17 @@ public class ServerTests
         JsonElement unknown = program.Send(new { operation = "no_such_operation" });
         Assert.Equal("error", Text(unknown, "status"));
         Assert.Equal("Nieznana operacja", Text(unknown, "message"));
+        // a body that is not a JSON object, and init_session before any challenge
+        Assert.Equal("error", Text(program.Send("nie obiekt JSON"), "status"));
+        Assert.Equal("error", Text(program.Send(new { operation = "init_session" }), "status"));
         Assert.Equal("ok", Text(program.Send(new { operation = "challenge" }), "status"));
+    }
+
+    [Fact]
+    public void RequestsServedAtTheSameTimeEachGetTheirOwnAnswer()
+    {
+        using var program = new KsefHttp(StartArgument());
+        var answers = Enumerable.Range(0, 600).AsParallel().WithDegreeOfParallelism(30).Select(_ => program.Send(new { operation = "nieznana" })).ToList();
+        Assert.All(answers, answer => Assert.Equal("Nieznana operacja", Text(answer, "message")));
     }
 }

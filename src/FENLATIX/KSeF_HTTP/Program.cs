@@ -7,6 +7,7 @@ using System.Net.NetworkInformation;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
+using System.Text.RegularExpressions;
 using System.Threading;
 using System.Threading.Tasks;
 using static KSeF_HTTP.KSeF_lib;
@@ -236,6 +237,11 @@ namespace KSeF_HTTP
                 using (JsonDocument doc = JsonDocument.Parse(responseObj.ToString()))
                 {
                     JsonElement root = doc.RootElement;
+                    if (root.GetProperty("status").GetString() != "ok")
+                    {
+                        Console.WriteLine("SSZ MODE: challenge nieudany: " + responseObj.ToString());
+                        return;
+                    }
 
                     // challenge
                     string challenge = root.GetProperty("challenge").GetString();
@@ -279,7 +285,7 @@ namespace KSeF_HTTP
         //szuka wolnego portu
         public static int FindFreePort(int startPort)
         {
-            for (int port = startPort; port < 9000; port++)
+            for (int port = startPort; port < 9000 || port == startPort; port++)
             {
                 if (IsPortFree(port))
                     return port;
@@ -312,7 +318,15 @@ namespace KSeF_HTTP
                     var context = listener.GetContext();
                     context.Response.KeepAlive = false;
                     context.Response.Headers["Connection"] = "close";
-                    Task.Run(() => ProcessRequest(context));
+                    Task.Run(async () =>
+                    {
+                        try { await ProcessRequest(context); }
+                        catch (Exception ex)
+                        {
+                            Log("Server: Błąd obsługi żądania: " + ex.Message);
+                            WriteResponse(context, JsonSerializer.Serialize(new { status = "error", message = ex.Message }));
+                        }
+                    });
                 }
             }
             catch (HttpListenerException)
@@ -323,7 +337,7 @@ namespace KSeF_HTTP
 
 
         //===========================  obsługa HTTP ======================
-        private static async void ProcessRequest(HttpListenerContext context)
+        private static async Task ProcessRequest(HttpListenerContext context)
         {
             string body;
             using (var reader = new StreamReader(context.Request.InputStream, context.Request.ContentEncoding))
@@ -484,7 +498,7 @@ namespace KSeF_HTTP
 
             Log("Bieżąca operacja: "+operation+" ");
             //tutaj kod obsługi poszczególnej operacji z użyciem HTTP-HTTPS komunikacji z MF
-            responseObj = null;
+            object responseObj = null;
             string resultTxt =string.Empty;
 
             switch (operation)
@@ -1090,6 +1104,11 @@ namespace KSeF_HTTP
 
         //Logi programu
 
+        // tokeny i hasła nie trafiają do pliku logu (JSON: "accessToken":"…", rekord: AccessToken = …)
+        private static string UkryjTokeny(string txt) =>
+            Regex.Replace(Regex.Replace(txt, @"(""(?:\w*[Tt]oken\w*|access|refresh|CertPFXPass)""\s*:\s*)""(?:[^""\\]|\\.)*""", "$1\"***\""),
+                @"(\b\w*Token = )[^,}\s]+", "$1***");
+
         private static void Log(string message)
         {
             try
@@ -1107,7 +1126,7 @@ namespace KSeF_HTTP
                 // Zapis do pliku (append)
                 try
                 {
-                    File.AppendAllText(file, fullLine + Environment.NewLine, Encoding.UTF8);
+                    File.AppendAllText(file, UkryjTokeny(fullLine) + Environment.NewLine, Encoding.UTF8);
                 }
                 catch { }
             }
