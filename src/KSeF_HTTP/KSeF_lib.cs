@@ -166,7 +166,6 @@ namespace KSeF_HTTP
                     });
             }
 
-            // 4. poprawne użycie JsonDocument
             using var doc = JsonDocument.Parse(stringResponse);
             var root = doc.RootElement;
 
@@ -607,7 +606,7 @@ namespace KSeF_HTTP
         /// CERTYFIKACJA:
         /// 
         //-------
-        // 2. POBIERANIE CERTYFIKATÓW MF
+        // POBIERANIE CERTYFIKATÓW MF
         //-------
         private async Task<ICollection<PemCertificateInfo>> FetchPemCertsAsync(HttpClient http, CancellationToken ct)
         {
@@ -711,7 +710,7 @@ namespace KSeF_HTTP
             }
         }
         //-------
-        // 6. SPRAWDZANIE STATUSU SESJI
+        // SPRAWDZANIE STATUSU SESJI
         // -------
         /// <summary>
         /// Sprawdza status przetwarzania faktury w sesji online KSeF (timeout po 10 próbach).
@@ -1124,7 +1123,7 @@ namespace KSeF_HTTP
 
             PagedInvoiceResponse resp = null;
 
-            // 🔥 Z15 + 429
+            // obsługa 429
             try
             {
                 resp = await ksefClient!.QueryInvoiceMetadataAsync(
@@ -1147,7 +1146,7 @@ namespace KSeF_HTTP
 
 
 
-            // 🔥 Z40 – ostrożność (MF czasem zwraca pustkę chwilowo)
+            // ostrożność (MF czasem zwraca pustkę chwilowo)
             if (resp?.Invoices == null || resp.Invoices.Count == 0)
             {
                 await Task.Delay(1500);
@@ -1188,7 +1187,7 @@ namespace KSeF_HTTP
                 Directory.CreateDirectory(outputFolder);
 
             //---------------------------------------
-            // 🔥 Z20 + 🔥 Z15: ZAPIS XML + WYPEŁNIANIE LISTY
+            // ZAPIS XML + WYPEŁNIANIE LISTY
             //---------------------------------------
             var finalList = new List<object>();
             foreach (var inv in resp.Invoices)
@@ -1258,12 +1257,12 @@ namespace KSeF_HTTP
                     FilePath = filePath
                 });
 
-                // Z20: minimalny delay
+                // minimalny delay
                 await Task.Delay(300);
             }
 
             //---------------------------------------
-            // 🔥 Z20: JSON BEZ 429
+            // JSON BEZ 429
             //---------------------------------------
             string json = "";
             try
@@ -1333,7 +1332,7 @@ namespace KSeF_HTTP
 
             PagedInvoiceResponse resp = null;
 
-            // 🔥 Z15 + 429
+            // obsługa 429
             try
             {
                 resp = await ksefClient!.QueryInvoiceMetadataAsync(
@@ -1356,7 +1355,7 @@ namespace KSeF_HTTP
 
 
 
-            // 🔥 Z40 – ostrożność (MF czasem zwraca pustkę chwilowo)
+            // ostrożność (MF czasem zwraca pustkę chwilowo)
             if (resp?.Invoices == null || resp.Invoices.Count == 0)
             {
                 await Task.Delay(1500);
@@ -1427,12 +1426,12 @@ namespace KSeF_HTTP
                     FilePath = filePath
                 });
 
-                // Z20: minimalny delay
+                // minimalny delay
                 await Task.Delay(300);
             }
 
             //---------------------------------------
-            // 🔥 Z20: JSON BEZ 429
+            // JSON BEZ 429
             //---------------------------------------
             string json = "";
             try
@@ -1500,7 +1499,7 @@ namespace KSeF_HTTP
 
             PagedInvoiceResponse resp = null;
 
-            // 🔥 Z15 + 429
+            // obsługa 429
             try
             {
                 resp = await ksefClient!.QueryInvoiceMetadataAsync(
@@ -1523,7 +1522,7 @@ namespace KSeF_HTTP
 
 
 
-            // 🔥 Z40 – ostrożność (MF czasem zwraca pustkę chwilowo)
+            // ostrożność (MF czasem zwraca pustkę chwilowo)
             if (resp?.Invoices == null || resp.Invoices.Count == 0)
             {
                 await Task.Delay(1500);
@@ -1564,7 +1563,7 @@ namespace KSeF_HTTP
                 Directory.CreateDirectory(outputFolder);
 
             //---------------------------------------
-            // 🔥 Z20 + 🔥 Z15: ZAPIS XML + WYPEŁNIANIE LISTY
+            // ZAPIS XML + WYPEŁNIANIE LISTY
             //---------------------------------------
             var finalList = new List<object>();
             foreach (var inv in resp.Invoices)
@@ -1639,13 +1638,13 @@ namespace KSeF_HTTP
                         FilePath = filePath
                     });
 
-                    // Z20: minimalny delay
+                    // minimalny delay
                     await Task.Delay(300);
                 }
             }
 
             //---------------------------------------
-            // 🔥 Z20: JSON BEZ 429
+            // JSON BEZ 429
             //---------------------------------------
             string json = "";
             try
@@ -1810,7 +1809,7 @@ namespace KSeF_HTTP
 
 
         // ============================
-        // 3. BUDOWA XML AuthTokenRequest
+        // BUDOWA XML AuthTokenRequest
         // ============================
         /// <summary>
         /// Buduje niepodpisany XML AuthTokenRequest zgodny z MF.
@@ -1926,7 +1925,7 @@ namespace KSeF_HTTP
             }
         }
         // ---------------------------------------------------------
-        // 7. WYSYŁANIE PODPISANEGO AuthTokenRequest DO KSeF
+        // WYSYŁANIE PODPISANEGO AuthTokenRequest DO KSeF
         // ---------------------------------------------------------
         /// <summary>
         /// Wysyła podpisany XML AuthTokenRequest do KSeF i zwraca referenceNumber + authenticationToken.
@@ -2071,7 +2070,7 @@ namespace KSeF_HTTP
         }
 
         //------
-        // 4. PRZYGOTOWANIE SZYFROWANIA AES + MF SymmetricKeyEncryption
+        // PRZYGOTOWANIE SZYFROWANIA AES + MF SymmetricKeyEncryption
         //------
         /// <summary>
         /// Wybiera certyfikat MF z usage=SymmetricKeyEncryption (najnowszy).
