@@ -130,12 +130,11 @@ namespace KSeF_HTTP
             // blokujemy 100-Continue (IIS/KSeF nie lubią tego w PowerShell)
             http.DefaultRequestHeaders.ExpectContinue = false;
 
-            bool ret = true;
             CryptoConfig.AddAlgorithm(
     typeof(EcdsaSha256SignatureDescription),
     "http://www.w3.org/2001/04/xmldsig-more#ecdsa-sha256");
 
-            return ret; 
+            return true;
         }
         //===========
         /// <summary>
@@ -575,7 +574,7 @@ namespace KSeF_HTTP
             request.Content = new StringContent(json, Encoding.UTF8, "application/json");
             var response = await httpForKsef.SendAsync(request);
             string responseStr = await response.Content.ReadAsStringAsync();
-            DebugLog("[SES_OPEN] resonse: " + responseStr.ToString());
+            DebugLog("[SES_OPEN] resonse: " + responseStr);
             // 6. Odczytaj wynik
             using var doc = JsonDocument.Parse(responseStr);
             if (doc.RootElement.TryGetProperty("referenceNumber", out var refEl) &&
@@ -583,7 +582,7 @@ namespace KSeF_HTTP
             {
                 sessionReferenceNumber = refEl.GetString();
                 sessionValidUntil = validEl.GetDateTime().ToString("o");
-                DebugLog("[SES_OPEN] END: sessionReferenceNumber: " + sessionReferenceNumber + " sessionValidUntil: " + sessionValidUntil + responseStr.ToString());
+                DebugLog("[SES_OPEN] END: sessionReferenceNumber: " + sessionReferenceNumber + " sessionValidUntil: " + sessionValidUntil + responseStr);
                 return JsonSerializer.Serialize(new
                 {
                     result = "session_open",
@@ -751,9 +750,8 @@ namespace KSeF_HTTP
 
                 DebugLog("[SES_CHECK] HTTP STATUS: " + response.StatusCode);
 
-                string rawResponse =
+                string json =
                     await response.Content.ReadAsStringAsync();
-                string json = rawResponse;
                 DebugLog("[SES_CHECK] RESPONSE LENGTH: " + json.Length);
                 DebugLog("[SES_CHECK] RESPONSE: " + json);
                 var rawBytes = await response.Content.ReadAsByteArrayAsync();
@@ -1862,7 +1860,7 @@ namespace KSeF_HTTP
         private static async Task<(string accessToken, string refreshToken, DateTime validUntil)?> RedeemTokenAsync(HttpClient http, string authToken)
         {
             string url = $"{urlBase}/auth/token/redeem";
-            DebugLog("[SESSION_TOKEN-3 - adres wysylki: " + url.ToString());
+            DebugLog("[SESSION_TOKEN-3 - adres wysylki: " + url);
             DebugLog("[SESSION_TOKEN-3 - token: (ukryty)");
             Console.WriteLine("=== REDEEM REQUEST === test_http_konsola2"); Console.WriteLine("URL: " + url);
             Console.WriteLine("Authorization: Bearer " + authToken);
@@ -1873,7 +1871,7 @@ namespace KSeF_HTTP
                 new AuthenticationHeaderValue("Bearer", authToken);
             var content = new StringContent("", Encoding.UTF8, "application/json");
             Console.WriteLine("REAL BaseUrl = " + urlBase);
-            DebugLog("[SESSION_TOKEN-3 - REAL BaseUrl = " + urlBase.ToString());
+            DebugLog("[SESSION_TOKEN-3 - REAL BaseUrl = " + urlBase);
             HttpResponseMessage resp;
 
             try

@@ -90,7 +90,7 @@ public static class KsefAuthService
         var tokenWithTimestamp = $"{jwtToken}|{timestampMs}";
         Console.WriteLine($"tokenWithTimestamp: [***|{timestampMs}]");
         Console.WriteLine($"CHALLENGE_FOR_ENCRYPTION = [{challenge}]");
-        Console.WriteLine($"TIMESTAMPMS_FOR_ENCRYPTION = [{timestampMs.ToString()}]");
+        Console.WriteLine($"TIMESTAMPMS_FOR_ENCRYPTION = [{timestampMs}]");
         Log2("GET AUTORYZACJA START");
         
         // 2) RSA-OAEP zaszyfrowany token (z timestamp)

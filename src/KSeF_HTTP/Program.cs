@@ -639,8 +639,7 @@ namespace KSeF_HTTP
                 return JsonSerializer.Serialize(new { operation="challenge",status = "error", message = "Błąd inicjalizacji KSeF_Lib" });
             }
 
-            string txt="xxx";
-            txt = await ksef_Lib.get_challengeAsync();
+            string txt = await ksef_Lib.get_challengeAsync();
 
             Log("LOG: challenge otrzymany z biblioteki, która pobrała go z KSeF: "+txt);
 
@@ -685,8 +684,7 @@ namespace KSeF_HTTP
         //pobranie tokenu komunikacji z KSeF (uwierzytelnienie)
         public static async Task<string> get_access_tokenAsync()
         {
-            string txt="xxx";
-            txt = await ksef_Lib.get_access_tokenAsync();
+            string txt = await ksef_Lib.get_access_tokenAsync();
             Log("LOG: token sesji otrzymany z biblioteki, która pobrała go z KSeF: "+txt);
 
             var challengeDoc = JsonDocument.Parse(txt);
@@ -699,8 +697,7 @@ namespace KSeF_HTTP
         //odświeżenie access_token przez refresh_token
         public static async Task<string> get_refresh_tokenAsync()
         {
-            string txt="xxx";
-            txt = await ksef_Lib.get_refresh_tokenAsync();
+            string txt = await ksef_Lib.get_refresh_tokenAsync();
             Log("LOG: odświeżony access token sesji otrzymany z biblioteki, która pobrała go z KSeF: "+txt);
 
             var tokenDoc = JsonDocument.Parse(txt);
@@ -713,9 +710,7 @@ namespace KSeF_HTTP
         //Otwarcie sesji interaktywnej z podpisem challenge'a
         public static async Task<string> ses_openAsync()
         {
-            string txt="xxx";
-            
-            txt = await ksef_Lib.ses_openAsync();
+            string txt = await ksef_Lib.ses_openAsync();
 
             Log("LOG: numer referencyjny sesji po jej otwarciu otrzymany z biblioteki, która pobrała go z KSeF: "+txt);
             Log("RAW ses_openAsync response: " + txt);
@@ -735,9 +730,7 @@ namespace KSeF_HTTP
         //wysyłka faktury zadanej jako string XML
         public static async Task<string> send_invAsync(string f_xml)
         {
-            string txt="xxx";
-            
-            txt = await ksef_Lib.send_invAsync(f_xml);
+            string txt = await ksef_Lib.send_invAsync(f_xml);
 
             Log("LOG: numer referencyjny faktury po jej otwarciu otrzymany z biblioteki, która pobrała go z KSeF: "+txt);
 
@@ -767,9 +760,7 @@ namespace KSeF_HTTP
         // statusu sesji - sprawdza czy dokument został odebrany i przetworzony w poprawny sposób
         public static async Task<string> get_sessionStatusAsync()
         {
-            string txt="xxx";
-
-            txt = await ksef_Lib.get_sessionStatusAsync();
+            string txt = await ksef_Lib.get_sessionStatusAsync();
 
             Log("LOG: status sesji otrzymany z biblioteki, która pobrała go z KSeF: "+txt);
 
@@ -782,8 +773,7 @@ namespace KSeF_HTTP
         //zwraca status faktury
         public static async Task<string> get_invoiceStatusAsync()
         {
-            string txt ="xxx";
-            txt = await ksef_Lib.get_invoiceStatusAsync();
+            string txt = await ksef_Lib.get_invoiceStatusAsync();
 
             Log("LOG: KSeF number faktury otrzymany z biblioteki, która pobrała go z KSeF: "+txt);
 
@@ -801,9 +791,7 @@ namespace KSeF_HTTP
         //zwraca UPO faktury (w otrzymanej na start lokalizacji)
         public static async Task<string> get_invoiceUpoAsync(string ses_ref,string inv_ksef)
         {
-            string txt="xxx";
-
-            txt = await ksef_Lib.get_invoiceUpoAsync(ses_ref,inv_ksef);
+            string txt = await ksef_Lib.get_invoiceUpoAsync(ses_ref,inv_ksef);
 
             Log("LOG: invoice UPO faktury otrzymany z biblioteki, która pobrała go z KSeF: "+txt);
             var invoiceUpoDoc = JsonDocument.Parse(txt);
@@ -824,8 +812,7 @@ namespace KSeF_HTTP
         //Czyta UPO z KSeF i dekoduje z base64 do poprawnego xml
         public static async Task<string> get_UpoViaHttpAsync(string ses_ref, string inv_ksef)
         {
-            string txt="xxx";
-            txt = await ksef_Lib.get_UpoViaHttpAsync(ses_ref,inv_ksef);
+            string txt = await ksef_Lib.get_UpoViaHttpAsync(ses_ref,inv_ksef);
 
             Log("LOG: get UPO faktury otrzymany z biblioteki, która pobrała go z KSeF: "+txt);
 
@@ -895,9 +882,7 @@ namespace KSeF_HTTP
        // Funkcja pobiera UPO faktury wybranej z listy, który otrzymuje z ksef_Lib
        public static async Task<string> getSessionStatusAsync(string ses_ref)
         {
-            string txt="xxx";
-
-            txt = await ksef_Lib.getSessionStatusAsync(ses_ref);
+            string txt = await ksef_Lib.getSessionStatusAsync(ses_ref);
 
             Log("LOG: get UPO faktury otrzymany z biblioteki, która pobrała go z KSeF: "+txt);
 
@@ -1022,9 +1007,7 @@ namespace KSeF_HTTP
         //zamknięcie sesji interaktywnej
         public static async Task<string> ses_close()
         {
-            string txt="xxx";
-
-            txt = await ksef_Lib.ses_closeAsync();
+            string txt = await ksef_Lib.ses_closeAsync();
 
             Log("LOG: json: "+txt);
 
