@@ -147,11 +147,11 @@ namespace KSeF_HTTP
             DebugLog("[CHALLENGE] Start");
             Console.WriteLine("[1] POST /v2/auth/challenge...");
 
-            var challengeJson = await http.PostAsync(urlBase + "/auth/challenge", null);
-            string stringResponse = await challengeJson.Content.ReadAsStringAsync();
+            var challengeResponse = await http.PostAsync(urlBase + "/auth/challenge", null);
+            string stringResponse = await challengeResponse.Content.ReadAsStringAsync();
             Console.WriteLine(stringResponse);
 
-            if (!challengeJson.IsSuccessStatusCode)
+            if (!challengeResponse.IsSuccessStatusCode)
             {
                 return JsonSerializer.Serialize(
                     new

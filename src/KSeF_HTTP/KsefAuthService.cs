@@ -91,7 +91,7 @@ public static class KsefAuthService
         Console.WriteLine($"tokenWithTimestamp: [***|{timestampMs}]");
         Console.WriteLine($"CHALLENGE_FOR_ENCRYPTION = [{challenge}]");
         Console.WriteLine($"TIMESTAMPMS_FOR_ENCRYPTION = [{timestampMs}]");
-        Log2("GET AUTORYZACJA START");
+        Log("GET AUTORYZACJA START");
         
         // 2) RSA-OAEP zaszyfrowany token (z timestamp)
         var encryptedKsefId =
@@ -99,7 +99,7 @@ public static class KsefAuthService
 
         var contextIdentifierType = nip.Length == 10 ? "Nip" : "InternalId";
 
-        var jsonNamingPolicy = new
+        var authRequest = new
         {
             challenge,
             contextIdentifier = new
@@ -109,12 +109,12 @@ public static class KsefAuthService
             encryptedToken = encryptedKsefId
         };
         Console.WriteLine("Wysyłany request:");
-        Console.WriteLine(JsonSerializer.Serialize(jsonNamingPolicy, new JsonSerializerOptions { WriteIndented = true }));
+        Console.WriteLine(JsonSerializer.Serialize(authRequest, new JsonSerializerOptions { WriteIndented = true }));
         
         var url = $"{baseUrl}/auth/ksef-token";  // ← poprawny endpoint
-        Log2("GET AUTORYZACJA URL: " + url);
+        Log("GET AUTORYZACJA URL: " + url);
         
-        var response = await http.PostAsJsonAsync($"{baseUrl}/auth/ksef-token", jsonNamingPolicy);
+        var response = await http.PostAsJsonAsync($"{baseUrl}/auth/ksef-token", authRequest);
         
         if (!response.IsSuccessStatusCode)
         {
@@ -134,7 +134,7 @@ public static class KsefAuthService
         
     }
 
-    private static void Log2(string message)
+    private static void Log(string message)
     {
         try
         {

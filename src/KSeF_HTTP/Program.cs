@@ -687,9 +687,9 @@ namespace KSeF_HTTP
             string txt = await ksef_Lib.get_access_tokenAsync();
             Log("LOG: token sesji otrzymany z biblioteki, która pobrała go z KSeF: "+txt);
 
-            var challengeDoc = JsonDocument.Parse(txt);
-            ksef_token = challengeDoc.RootElement.GetProperty("access").GetString();
-            ksef_ref_token = challengeDoc.RootElement.GetProperty("refresh").GetString();
+            var tokenDoc = JsonDocument.Parse(txt);
+            ksef_token = tokenDoc.RootElement.GetProperty("access").GetString();
+            ksef_ref_token = tokenDoc.RootElement.GetProperty("refresh").GetString();
 
             return JsonSerializer.Serialize(new { operation="session_token",status = "ok", accessToken = ksef_token,refreshToken=ksef_ref_token });
         }
