@@ -324,7 +324,7 @@ namespace KSeF_HTTP
                     {
                         DebugLog("[AUTH_STATUS] Błąd pobierania statusu");
                         // don't hammer
-                        await Task.Delay(1000);
+                        await Task.Delay(DefaultSleepTime);
                         continue;               // ⬅️ retry loop
                     }
 
@@ -341,7 +341,7 @@ namespace KSeF_HTTP
                         return null;
                     }
 
-                    await Task.Delay(1000);
+                    await Task.Delay(DefaultSleepTime);
                 }
             }
             DebugLog("[SESSION_TOKEN-2] Próba pobrania accessToken");
@@ -457,7 +457,7 @@ namespace KSeF_HTTP
                 Console.WriteLine($"      Status: {status.Status.Code} - {status.Status.Description} | upłynęło: {DateTime.UtcNow - startTime:mm\\:ss}");
 
                 if (status.Status.Code != 200)
-                    await Task.Delay(TimeSpan.FromSeconds(1));
+                    await Task.Delay(DefaultSleepTime);
             }
             while (status.Status.Code == 100 && (DateTime.UtcNow - startTime) < timeout);
 
