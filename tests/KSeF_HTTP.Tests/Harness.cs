@@ -54,6 +54,7 @@ public class RunningProcess : IDisposable
         while (DateTime.UtcNow < until)
         {
             bool exited = process.HasExited;
+            if (exited) process.WaitForExit(); // the rest of its output
             var match = Regex.Match(Output, pattern);
             if (match.Success) return match;
             if (exited) return null;
